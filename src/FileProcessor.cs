@@ -24,7 +24,7 @@ namespace BRIRONIX.RFParser.Service
             var _Extension = Path.GetExtension(fileName);
 
             // Any .ini file that shares the job's base name is deleted before the job is renamed.
-            var iniFile = Path.GetDirectoryName(fileName) + @"\" + Path.GetFileNameWithoutExtension(fileName) + ".ini";
+            var iniFile = Path.Combine(Path.GetDirectoryName(fileName), Path.GetFileNameWithoutExtension(fileName) + ".ini");
             Console.WriteLine("iniFile: {0}", iniFile);
             if (File.Exists(iniFile))
                 File.Delete(iniFile);
@@ -89,7 +89,7 @@ namespace BRIRONIX.RFParser.Service
 
             // Completed jobs go into a per-day subfolder, for example "20240315" for 15 March
             // 2024.
-            String path = completedFolder + @"\" + year + month + day;
+            String path = Path.Combine(completedFolder, year + month + day);
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);

@@ -11,6 +11,8 @@ using BRIRONIX.RFParser.Service.FXAPI;
 
 namespace BRIRONIX.RFParser.Service
 {
+    using RFParser = BRIRONIX.RFParser.Lib.RFParser;
+
 	public class Watcher
 	{
 		FileSystemWatcher _Watcher = new FileSystemWatcher();
@@ -35,11 +37,11 @@ namespace BRIRONIX.RFParser.Service
 
 		public Watcher(String baseDirectory, String userID)
 		{
-            _InboxFolder = baseDirectory + @"\inbox";
-            _TempFolder = baseDirectory + @"\temp";
-            _CompletedFolder = baseDirectory + @"\completed";
-            _ExceptionFolder = baseDirectory + @"\exception";
-            _UnauthorizedFolder = baseDirectory + @"\unauthorized";
+            _InboxFolder = Path.Combine(baseDirectory, "inbox");
+            _TempFolder = Path.Combine(baseDirectory, "temp");
+            _CompletedFolder = Path.Combine(baseDirectory, "completed");
+            _ExceptionFolder = Path.Combine(baseDirectory, "exception");
+            _UnauthorizedFolder = Path.Combine(baseDirectory, "unauthorized");
             _RFParser = new RFParser(_FileName);
             _IsRaw = BRIRONIX.RFParser.Service.Properties.Settings.Default.IsRaw;
             _UserID = userID;
@@ -74,7 +76,7 @@ namespace BRIRONIX.RFParser.Service
             Log.Info("File Monitor Activated...");
 		}
 		
-		protected void Watcher_FileCreated(object sender, FileSystemEventArgs e)
+		protected void Watcher_FileCreated(object source, FileSystemEventArgs e)
 		{
             Thread.Sleep(250);
             _StartTime = DateTime.Now;
@@ -115,6 +117,8 @@ namespace BRIRONIX.RFParser.Service
                 }
                                
                 FaxObject faxObject = new FaxObject(listEmCodes);
+                // WHO sends this job alone under another user; the next job starts from the signed-in user again.
+                String userID = _UserID;
                 
                 if (!String.IsNullOrEmpty(faxObject.UserName))
                 {                    
@@ -127,7 +131,7 @@ namespace BRIRONIX.RFParser.Service
                         bool boolSuccess = long.TryParse(sender.UserID, out lngUserID);
                         if (boolSuccess == true)
                         {
-                            _UserID = sender.UserID;
+                            userID = sender.UserID;
                         }
                     }
                 }
@@ -221,20 +225,20 @@ namespace BRIRONIX.RFParser.Service
                 MsgTracking[] packedTrackingArray = new MsgTracking[1];
                 packedTrackingArray[0] = faxObject.GetTracking();     
                 
-                String fxResult = _Api.SendMixedMode(_UserID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotity, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
+                String fxResult = _Api.SendMixedMode(userID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotity, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
                 long longResult = 0;
                 Boolean isSuccess = long.TryParse(fxResult, out longResult);
 
                 String result = String.Empty;
                 if (!String.IsNullOrEmpty(addFilePath))
                 {
-                    result = _TempFolder + @"\" + Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addFilePath);
+                    result = Path.Combine(_TempFolder, Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addFilePath));
                     File.Move(addFilePath, result);
                 }
 
                 if (!String.IsNullOrEmpty(addDoc2FilePath))
                 {
-                    result = _TempFolder + @"\" + Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addDoc2FilePath);
+                    result = Path.Combine(_TempFolder, Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addDoc2FilePath));
                     File.Move(addDoc2FilePath, result);
                 }
                 
@@ -331,6 +335,8 @@ namespace BRIRONIX.RFParser.Service
                     }
 
                     FaxObject faxObject = new FaxObject(listEmCodes);
+                    // WHO sends this job alone under another user; the next job starts from the signed-in user again.
+                    String userID = _UserID;
 
                     if (!String.IsNullOrEmpty(faxObject.UserName))
                     {
@@ -343,7 +349,7 @@ namespace BRIRONIX.RFParser.Service
                             bool boolSuccess = long.TryParse(sender.UserID, out lngUserID);
                             if (boolSuccess == true)
                             {
-                                _UserID = sender.UserID;
+                                userID = sender.UserID;
                             }
                         }
                     }
@@ -437,20 +443,20 @@ namespace BRIRONIX.RFParser.Service
                     MsgTracking[] packedTrackingArray = new MsgTracking[1];
                     packedTrackingArray[0] = faxObject.GetTracking();
 
-                    String fxResult = _Api.SendMixedMode(_UserID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotity, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
+                    String fxResult = _Api.SendMixedMode(userID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotity, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
                     long longResult = 0;
                     Boolean isSuccess = long.TryParse(fxResult, out longResult);
 
                     String result = String.Empty;
                     if (!String.IsNullOrEmpty(addFilePath))
                     {
-                        result = _TempFolder + @"\" + Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addFilePath);
+                        result = Path.Combine(_TempFolder, Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addFilePath));
                         File.Move(addFilePath, result);
                     }
 
                     if (!String.IsNullOrEmpty(addDoc2FilePath))
                     {
-                        result = _TempFolder + @"\" + Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addDoc2FilePath);
+                        result = Path.Combine(_TempFolder, Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addDoc2FilePath));
                         File.Move(addDoc2FilePath, result);
                     }
 
