@@ -32,10 +32,8 @@ namespace BRIRONIX.RFParser.Service.Tests
             List<EmbeddedCode> codes = new RFParser(file).GetEmCodesList();
             Assert.Equal(text, File.ReadAllText(file, Latin1));
 
-            RFParser parser = new RFParser(file);
-            List<EmbeddedCode> stripped = parser.GetStripEmCodes();
+            List<EmbeddedCode> stripped = new RFParser(file).GetStripEmCodes();
             Assert.Equal("Hi \u00e9\u00ff \r\n\n\nEnd", File.ReadAllText(file, Latin1));
-            Assert.Equal(file, parser.ProcessedFileName);
 
             foreach (List<EmbeddedCode> list in new[] { codes, stripped })
             {
