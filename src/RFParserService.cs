@@ -16,6 +16,7 @@ namespace BRIRONIX.RFParser.Service
         private readonly wfApi api = new wfApi();
         protected static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(RFParserService));
         private System.ComponentModel.IContainer components = null;
+        private Watcher api_whatcher;
         
         public RFParserService()
         {
@@ -51,7 +52,7 @@ namespace BRIRONIX.RFParser.Service
 
             // The watcher receives the user ID as a string, so every processed file runs under
             // this signed-in user.
-            Watcher api_whatcher = new Watcher(Properties.Settings.Default.BaseDirectory, UserID.ToString());
+            api_whatcher = new Watcher(Properties.Settings.Default.BaseDirectory, UserID.ToString());
             api_whatcher.StartWatcher(Properties.Settings.Default.FileMask);
         }
 
@@ -67,6 +68,8 @@ namespace BRIRONIX.RFParser.Service
         {
             Console.WriteLine("");
             Log.Info("Service Stop Requested...");
+
+            api_whatcher.StopWatcher();
 
             Log.Info("File Monitor Deactivated...");
         }

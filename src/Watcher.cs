@@ -75,206 +75,221 @@ namespace BRIRONIX.RFParser.Service
             Console.WriteLine("File Monitoring Activated...");
             Log.Info("File Monitor Activated...");
 		}
+
+        public void StopWatcher()
+        {
+            _Watcher.EnableRaisingEvents = false;
+            lock (_BackupTimer)
+            {
+                _BackupTimer.Enabled = false;
+            }
+        }
 		
 		protected void Watcher_FileCreated(object source, FileSystemEventArgs e)
 		{
-            Thread.Sleep(250);
-            _StartTime = DateTime.Now;
+            // One job at a time: the jobs share the parser, file name, note and timing fields with the
+            // backup processor, which takes the same lock.
+            lock (_BackupTimer)
+            {
+                Thread.Sleep(250);
+                _StartTime = DateTime.Now;
 
-            Console.WriteLine(Environment.NewLine);
-            Log.Info(Environment.NewLine);
+                Console.WriteLine(Environment.NewLine);
+                Log.Info(Environment.NewLine);
 
-            Console.WriteLine("---- New Job Detected : [{0}] ----", Path.GetFileName(e.FullPath));
-            Log.Info(String.Format("---- New Job Detected: [{0}] ----", Path.GetFileName(e.FullPath))); 
+                Console.WriteLine("---- New Job Detected : [{0}] ----", Path.GetFileName(e.FullPath));
+                Log.Info(String.Format("---- New Job Detected: [{0}] ----", Path.GetFileName(e.FullPath))); 
             
-            FileProcessor fileProc = new FileProcessor(e.FullPath);
+                FileProcessor fileProc = new FileProcessor(e.FullPath);
             
-            try
-            {                             
-                _FileName = fileProc.MoveTemp(_TempFolder);
-                _RFParser = new RFParser(_FileName);
+                try
+                {                             
+                    _FileName = fileProc.MoveTemp(_TempFolder);
+                    _RFParser = new RFParser(_FileName);
                 
-                Console.WriteLine("Parsing embedded codes...");
-                Log.Info("Parsing embedded codes...");
+                    Console.WriteLine("Parsing embedded codes...");
+                    Log.Info("Parsing embedded codes...");
                     
-                List<EmbeddedCode> listEmCodes = new List<EmbeddedCode>();            
-                if (_PreserveCodesInOutput == false)
-                    listEmCodes = _RFParser.GetStripEmCodes();
-                else
-                    listEmCodes = _RFParser.GetEmCodesList();
+                    List<EmbeddedCode> listEmCodes = new List<EmbeddedCode>();            
+                    if (_PreserveCodesInOutput == false)
+                        listEmCodes = _RFParser.GetStripEmCodes();
+                    else
+                        listEmCodes = _RFParser.GetEmCodesList();
                     
-                if (listEmCodes.Count == 0)
-                {
-                    _ExceptionDetails = _ResponseHandler.ReturnXmlResponse("No embedded codes found in document!", "Error");
-                    Console.WriteLine("Error: No Embedded Codes in document");
-                    fileProc.MoveException(_ExceptionFolder, _ExceptionDetails);
-                    return;
-                }
-                else
-                {
-                    Console.WriteLine("Found ({0}) embedded codes in document", listEmCodes.Count);
-                    Log.Info(String.Format("Found ({0}) embedded codes in document", listEmCodes.Count));
-                }
-                               
-                FaxObject faxObject = new FaxObject(listEmCodes);
-                // WHO sends this job alone under another user; the next job starts from the signed-in user again.
-                String userID = _UserID;
-                
-                if (!String.IsNullOrEmpty(faxObject.UserName))
-                {                    
-                    String userDetails = _Api.GetUserDetails(2001, faxObject.UserName);
-                    Sender sender = new Sender(userDetails);
-                                       
-                    if (!String.IsNullOrEmpty(sender.UserID))
+                    if (listEmCodes.Count == 0)
                     {
-                        long lngUserID = 0;
-                        bool boolSuccess = long.TryParse(sender.UserID, out lngUserID);
-                        if (boolSuccess == true)
+                        _ExceptionDetails = _ResponseHandler.ReturnXmlResponse("No embedded codes found in document!", "Error");
+                        Console.WriteLine("Error: No Embedded Codes in document");
+                        fileProc.MoveException(_ExceptionFolder, _ExceptionDetails);
+                        return;
+                    }
+                    else
+                    {
+                        Console.WriteLine("Found ({0}) embedded codes in document", listEmCodes.Count);
+                        Log.Info(String.Format("Found ({0}) embedded codes in document", listEmCodes.Count));
+                    }
+                               
+                    FaxObject faxObject = new FaxObject(listEmCodes);
+                    // WHO sends this job alone under another user; the next job starts from the signed-in user again.
+                    String userID = _UserID;
+                
+                    if (!String.IsNullOrEmpty(faxObject.UserName))
+                    {                    
+                        String userDetails = _Api.GetUserDetails(2001, faxObject.UserName);
+                        Sender sender = new Sender(userDetails);
+                                       
+                        if (!String.IsNullOrEmpty(sender.UserID))
                         {
-                            userID = sender.UserID;
+                            long lngUserID = 0;
+                            bool boolSuccess = long.TryParse(sender.UserID, out lngUserID);
+                            if (boolSuccess == true)
+                            {
+                                userID = sender.UserID;
+                            }
                         }
                     }
-                }
 
-                MsgRecipient[] packedRecipientArray = new MsgRecipient[1];
-                packedRecipientArray[0] = faxObject.GetRecipient(); 
-                Console.WriteLine("RecpName: " + packedRecipientArray[0].Name);
-                Console.WriteLine("RecpFax: " + packedRecipientArray[0].Address);
-                Console.WriteLine("RecpAddressType: " + packedRecipientArray[0].AddressType);
-                Log.Info("RecpName: " + packedRecipientArray[0].Name);
-                Log.Info("RecpFax: " + packedRecipientArray[0].Address);
-                Log.Info("RecpAddressType: " + packedRecipientArray[0].AddressType);
+                    MsgRecipient[] packedRecipientArray = new MsgRecipient[1];
+                    packedRecipientArray[0] = faxObject.GetRecipient(); 
+                    Console.WriteLine("RecpName: " + packedRecipientArray[0].Name);
+                    Console.WriteLine("RecpFax: " + packedRecipientArray[0].Address);
+                    Console.WriteLine("RecpAddressType: " + packedRecipientArray[0].AddressType);
+                    Log.Info("RecpName: " + packedRecipientArray[0].Name);
+                    Log.Info("RecpFax: " + packedRecipientArray[0].Address);
+                    Log.Info("RecpAddressType: " + packedRecipientArray[0].AddressType);
 
-                EmbeddedCode ec = new EmbeddedCode();
-                String addFilePath = String.Empty;
+                    EmbeddedCode ec = new EmbeddedCode();
+                    String addFilePath = String.Empty;
 
-                EmbeddedCode ecAddDoc2 = new EmbeddedCode();
-                String addDoc2FilePath = String.Empty;
+                    EmbeddedCode ecAddDoc2 = new EmbeddedCode();
+                    String addDoc2FilePath = String.Empty;
 
-                int i = 1;
+                    int i = 1;
 
-                #region Add Doc                
-                try
-                {
-                    ec = listEmCodes.Single(s => s.Header == "ADDDOC");
-                    if (ec != null)
-                        i++;
+                    #region Add Doc                
+                    try
+                    {
+                        ec = listEmCodes.Last(s => s.Header == "ADDDOC");
+                        if (ec != null)
+                            i++;
 
-                    Console.WriteLine("Additional Document Found: {0}", ec.Value);
-                    Log.Info(String.Format("Additional Document Found: {0}", ec.Value));
-                }
-                catch
-                {
-                    Console.WriteLine("No additional document/attachment found...");
-                    Log.Info("No additional document/attachment found...");
-                }
-                #endregion
+                        Console.WriteLine("Additional Document Found: {0}", ec.Value);
+                        Log.Info(String.Format("Additional Document Found: {0}", ec.Value));
+                    }
+                    catch
+                    {
+                        Console.WriteLine("No additional document/attachment found...");
+                        Log.Info("No additional document/attachment found...");
+                    }
+                    #endregion
 
-                #region Add Doc2
-                try
-                {
-                    ecAddDoc2 = listEmCodes.Single(s => s.Header == "ADDDOC2");
-                    Console.WriteLine("Replacement Document Found: {0}", ecAddDoc2.Value);
-                    Log.Info(String.Format("Replacement Document Found: {0}", ecAddDoc2.Value));
-                }
-                catch
-                {
-                    Console.WriteLine("No replacement document/attachment found...");
-                    Log.Info("No replacement document/attachment found...");
-                }
-                #endregion
+                    #region Add Doc2
+                    try
+                    {
+                        ecAddDoc2 = listEmCodes.Last(s => s.Header == "ADDDOC2");
+                        Console.WriteLine("Replacement Document Found: {0}", ecAddDoc2.Value);
+                        Log.Info(String.Format("Replacement Document Found: {0}", ecAddDoc2.Value));
+                    }
+                    catch
+                    {
+                        Console.WriteLine("No replacement document/attachment found...");
+                        Log.Info("No replacement document/attachment found...");
+                    }
+                    #endregion
 
-                MsgDocument[] packedDocumentArray = new MsgDocument[i];
+                    // ADDDOC2 sends its file alone, so an ADDDOC beside it takes no slot.
+                    MsgDocument[] packedDocumentArray = new MsgDocument[ecAddDoc2.Value != null ? 1 : i];
                 
-                if (ecAddDoc2.Value != null)
-                {
-                    addDoc2FilePath = fileProc.MoveAddDoc(_TempFolder, ecAddDoc2.Value);                    
-                    packedDocumentArray[0] = faxObject.GetDocument(addDoc2FilePath);
-                }
-                else if (ec.Value != null)
-                {
-                    packedDocumentArray[0] = faxObject.GetDocument(_RFParser.ProcessedFileName);
-                    Console.WriteLine("DocName: {0}", packedDocumentArray[0].Name);
-                    Console.WriteLine("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage);
-                    Console.WriteLine("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length);
-                    Log.Info(String.Format("DocName: {0}", packedDocumentArray[0].Name));
-                    Log.Info(String.Format("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage));
-                    Log.Info(String.Format("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length));
+                    if (ecAddDoc2.Value != null)
+                    {
+                        addDoc2FilePath = fileProc.MoveAddDoc(_TempFolder, ecAddDoc2.Value);                    
+                        packedDocumentArray[0] = faxObject.GetDocument(addDoc2FilePath);
+                    }
+                    else if (ec.Value != null)
+                    {
+                        packedDocumentArray[0] = faxObject.GetDocument(_RFParser.ProcessedFileName);
+                        Console.WriteLine("DocName: {0}", packedDocumentArray[0].Name);
+                        Console.WriteLine("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage);
+                        Console.WriteLine("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length);
+                        Log.Info(String.Format("DocName: {0}", packedDocumentArray[0].Name));
+                        Log.Info(String.Format("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage));
+                        Log.Info(String.Format("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length));
 
-                    addFilePath = fileProc.MoveAddDoc(_TempFolder, ec.Value);
+                        addFilePath = fileProc.MoveAddDoc(_TempFolder, ec.Value);
 
-                    packedDocumentArray[1] = faxObject.GetDocument(addFilePath);
-                    Console.WriteLine("DocName: {0}", packedDocumentArray[1].Name);
-                    Console.WriteLine("RemoveFirstPage: {0}", packedDocumentArray[1].RemoveFirstPage);
-                    Console.WriteLine("DocSize: {0} bytes", packedDocumentArray[1].Bytes.Length);
-                    Log.Info(String.Format("DocName: {0}", packedDocumentArray[1].Name));
-                    Log.Info(String.Format("RemoveFirstPage: {0}", packedDocumentArray[1].RemoveFirstPage));
-                    Log.Info(String.Format("DocSize: {0} bytes", packedDocumentArray[1].Bytes.Length));
-                }
-                else
-                {
-                    packedDocumentArray[0] = faxObject.GetDocument(_RFParser.ProcessedFileName);
-                    Console.WriteLine("DocName: {0}", packedDocumentArray[0].Name);
-                    Console.WriteLine("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage);
-                    Console.WriteLine("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length);
-                    Log.Info(String.Format("DocName: {0}", packedDocumentArray[0].Name));
-                    Log.Info(String.Format("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage));
-                    Log.Info(String.Format("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length));
-                }
+                        packedDocumentArray[1] = faxObject.GetDocument(addFilePath);
+                        Console.WriteLine("DocName: {0}", packedDocumentArray[1].Name);
+                        Console.WriteLine("RemoveFirstPage: {0}", packedDocumentArray[1].RemoveFirstPage);
+                        Console.WriteLine("DocSize: {0} bytes", packedDocumentArray[1].Bytes.Length);
+                        Log.Info(String.Format("DocName: {0}", packedDocumentArray[1].Name));
+                        Log.Info(String.Format("RemoveFirstPage: {0}", packedDocumentArray[1].RemoveFirstPage));
+                        Log.Info(String.Format("DocSize: {0} bytes", packedDocumentArray[1].Bytes.Length));
+                    }
+                    else
+                    {
+                        packedDocumentArray[0] = faxObject.GetDocument(_RFParser.ProcessedFileName);
+                        Console.WriteLine("DocName: {0}", packedDocumentArray[0].Name);
+                        Console.WriteLine("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage);
+                        Console.WriteLine("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length);
+                        Log.Info(String.Format("DocName: {0}", packedDocumentArray[0].Name));
+                        Log.Info(String.Format("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage));
+                        Log.Info(String.Format("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length));
+                    }
 
-                MsgTracking[] packedTrackingArray = new MsgTracking[1];
-                packedTrackingArray[0] = faxObject.GetTracking();     
+                    MsgTracking[] packedTrackingArray = new MsgTracking[1];
+                    packedTrackingArray[0] = faxObject.GetTracking();     
                 
-                String fxResult = _Api.SendMixedMode(userID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotity, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
-                long longResult = 0;
-                Boolean isSuccess = long.TryParse(fxResult, out longResult);
+                    String fxResult = _Api.SendMixedMode(userID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotity, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
+                    long longResult = 0;
+                    Boolean isSuccess = long.TryParse(fxResult, out longResult);
 
-                String result = String.Empty;
-                if (!String.IsNullOrEmpty(addFilePath))
-                {
-                    result = Path.Combine(_TempFolder, Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addFilePath));
-                    File.Move(addFilePath, result);
-                }
+                    String result = String.Empty;
+                    if (!String.IsNullOrEmpty(addFilePath))
+                    {
+                        result = Path.Combine(_TempFolder, Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addFilePath));
+                        File.Move(addFilePath, result);
+                    }
 
-                if (!String.IsNullOrEmpty(addDoc2FilePath))
-                {
-                    result = Path.Combine(_TempFolder, Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addDoc2FilePath));
-                    File.Move(addDoc2FilePath, result);
-                }
+                    if (!String.IsNullOrEmpty(addDoc2FilePath))
+                    {
+                        result = Path.Combine(_TempFolder, Path.GetFileNameWithoutExtension(_RFParser.ProcessedFileName) + ".ADD" + Path.GetExtension(addDoc2FilePath));
+                        File.Move(addDoc2FilePath, result);
+                    }
                 
-                if (isSuccess == true)
-                {
-                    _ExceptionDetails = _ResponseHandler.ReturnXmlResponse(fxResult, "Success");
-                    fileProc.MoveComplete(_CompletedFolder, _ExceptionDetails);
-                    Console.WriteLine("Send Fax Results: {0}", fxResult);
-                    Log.Info(String.Format("Send Fax Results: {0}", fxResult));
+                    if (isSuccess == true)
+                    {
+                        _ExceptionDetails = _ResponseHandler.ReturnXmlResponse(fxResult, "Success");
+                        fileProc.MoveComplete(_CompletedFolder, _ExceptionDetails);
+                        Console.WriteLine("Send Fax Results: {0}", fxResult);
+                        Log.Info(String.Format("Send Fax Results: {0}", fxResult));
+                    }
+                    else
+                    {
+                        _ExceptionDetails = _ResponseHandler.ReturnXmlResponse(fxResult, "Error");
+                        fileProc.MoveException(_ExceptionFolder, _ExceptionDetails);
+                        Console.WriteLine("Error Sending Fax: {0}", fxResult);
+                        Log.Info(String.Format("Error Sending Fax: {0}", fxResult));
+                    }
+                
+                    _EndTime = DateTime.Now;
+                    TimeSpan timeTaken = _EndTime - _StartTime;
+                    Console.WriteLine("Time taken to process document: {0} secs", (int)timeTaken.TotalSeconds);
+                    Log.Info(String.Format("Time taken to process document: {0} secs", (int)timeTaken.TotalSeconds));
                 }
-                else
+                catch (Exception err)
                 {
-                    _ExceptionDetails = _ResponseHandler.ReturnXmlResponse(fxResult, "Error");
+                    _ExceptionDetails = _ResponseHandler.ReturnXmlResponse(err.Message, "GeneralError");
                     fileProc.MoveException(_ExceptionFolder, _ExceptionDetails);
-                    Console.WriteLine("Error Sending Fax: {0}", fxResult);
-                    Log.Info(String.Format("Error Sending Fax: {0}", fxResult));
-                }
-                
-                _EndTime = DateTime.Now;
-                TimeSpan timeTaken = _EndTime - _StartTime;
-                Console.WriteLine("Time taken to process document: {0} secs", timeTaken.Seconds);
-                Log.Info(String.Format("Time taken to process document: {0} secs", timeTaken.Seconds));
-            }
-            catch (Exception err)
-            {
-                _ExceptionDetails = _ResponseHandler.ReturnXmlResponse(err.Message, "GeneralError");
-                fileProc.MoveException(_ExceptionFolder, _ExceptionDetails);
 
-                Console.WriteLine("General Error: " + err.Message + Environment.NewLine);
-                Log.Error(err.Message + Environment.NewLine);
+                    Console.WriteLine("General Error: " + err.Message + Environment.NewLine);
+                    Log.Error(err.Message + Environment.NewLine);
                 
-                _EndTime = DateTime.Now;
-                TimeSpan timeTaken = _EndTime - _StartTime;
-                Console.WriteLine("Time taken to process document: {0} secs", timeTaken.Seconds);
-                Log.Info(String.Format("Time taken to process document: {0} secs", timeTaken.Seconds));
-            }            
+                    _EndTime = DateTime.Now;
+                    TimeSpan timeTaken = _EndTime - _StartTime;
+                    Console.WriteLine("Time taken to process document: {0} secs", (int)timeTaken.TotalSeconds);
+                    Log.Info(String.Format("Time taken to process document: {0} secs", (int)timeTaken.TotalSeconds));
+                }            
+            }
         }
         
         protected void BackupTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
@@ -306,9 +321,9 @@ namespace BRIRONIX.RFParser.Service
                 Console.WriteLine("---- {0} ----", Path.GetFileName(FileName));
                 Log.Info("---- New Job Detected ----");
                 Log.Info(String.Format("---- {0} ----", Path.GetFileName(FileName)));
+                FileProcessor fileProc = new FileProcessor(FileName);
                 try                
                 {
-                    FileProcessor fileProc = new FileProcessor(FileName);
                     _FileName = fileProc.MoveTemp(_TempFolder);
                     _RFParser = new RFParser(_FileName);
 
@@ -374,7 +389,7 @@ namespace BRIRONIX.RFParser.Service
                     #region Add Doc
                     try
                     {
-                        ec = listEmCodes.Single(s => s.Header == "ADDDOC");
+                        ec = listEmCodes.Last(s => s.Header == "ADDDOC");
                         if (ec != null)
                             i++;
 
@@ -391,7 +406,7 @@ namespace BRIRONIX.RFParser.Service
                     #region Add Doc2
                     try
                     {
-                        ecAddDoc2 = listEmCodes.Single(s => s.Header == "ADDDOC2");
+                        ecAddDoc2 = listEmCodes.Last(s => s.Header == "ADDDOC2");
                         Console.WriteLine("Replacement Document Found: {0}", ecAddDoc2.Value);
                         Log.Info(String.Format("Replacement Document Found: {0}", ecAddDoc2.Value));
                     }
@@ -402,7 +417,8 @@ namespace BRIRONIX.RFParser.Service
                     }
                     #endregion
 
-                    MsgDocument[] packedDocumentArray = new MsgDocument[i];
+                    // ADDDOC2 sends its file alone, so an ADDDOC beside it takes no slot.
+                    MsgDocument[] packedDocumentArray = new MsgDocument[ecAddDoc2.Value != null ? 1 : i];
 
                     if (ecAddDoc2.Value != null)
                     {
@@ -477,18 +493,21 @@ namespace BRIRONIX.RFParser.Service
 
                     _EndTime = DateTime.Now;
                     TimeSpan timeTaken = _EndTime - _StartTime;
-                    Console.WriteLine("Time taken to process document: {0} secs", timeTaken.Seconds);
-                    Log.Info(String.Format("Time taken to process document: {0} secs", timeTaken.Seconds));
+                    Console.WriteLine("Time taken to process document: {0} secs", (int)timeTaken.TotalSeconds);
+                    Log.Info(String.Format("Time taken to process document: {0} secs", (int)timeTaken.TotalSeconds));
                 }
                 catch (Exception err)
                 {
+                    _ExceptionDetails = _ResponseHandler.ReturnXmlResponse(err.Message, "GeneralError");
+                    fileProc.MoveException(_ExceptionFolder, _ExceptionDetails);
+
                     Console.WriteLine("Error: " + err.Message);
                     Log.Error(err.Message);
 
                     _EndTime = DateTime.Now;
                     TimeSpan timeTaken = _EndTime - _StartTime;
-                    Console.WriteLine("Time taken to process document: {0} secs", timeTaken.Seconds);
-                    Log.Info(String.Format("Time taken to process document: {0} secs", timeTaken.Seconds));
+                    Console.WriteLine("Time taken to process document: {0} secs", (int)timeTaken.TotalSeconds);
+                    Log.Info(String.Format("Time taken to process document: {0} secs", (int)timeTaken.TotalSeconds));
                 }
             }
             

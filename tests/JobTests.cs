@@ -140,6 +140,14 @@ namespace BRIRONIX.RFParser.Service.Tests
             Assert.Equal("Acme", Argument(1, "recipients/MsgRecipient/CompName"));
             Assert.Equal("1001", Argument(1, "userID"));
             Assert.Empty(Directory.GetFiles(Path.Combine(_Base, "inbox")));
+
+            // Two documents dropped together are each sent with their own content.
+            File.WriteAllText(Path.Combine(_Base, "inbox", "a.txt"), "<TOFAXNUM:555-0001>\nAlpha\n");
+            File.WriteAllText(Path.Combine(_Base, "inbox", "b.txt"), "<TOFAXNUM:555-0002>\nBeta\n");
+            WaitForNote();
+            WaitForNote();
+            foreach (int n in new[] { 2, 3 })
+                Assert.Equal(Argument(n, "recipients/MsgRecipient/Address") == "555-0001" ? "\nAlpha\n" : "\nBeta\n", File.ReadAllText(Directory.GetFiles(Path.Combine(_Outbox, n.ToString()), "*.txt").Single()));
         }
 
         [Fact]
@@ -148,10 +156,16 @@ namespace BRIRONIX.RFParser.Service.Tests
             Settings.Default["BackupProcessorInterval"] = 1;
             Directory.CreateDirectory(Path.Combine(_Base, "inbox"));
             File.WriteAllText(Path.Combine(_Base, "inbox", "early.txt"), "<TOFAXNUM:555-1234>\nEarly\n");
+            File.WriteAllText(Path.Combine(_Base, "inbox", "missing.txt"), "<TOFAXNUM:555-1234>\n<ADDDOC:" + Path.Combine(_Dir, "missing.pdf") + ">\n");
             StartService();
 
-            AssertNote(WaitForNote(), Completed(), "Success", "1");
+            string[] notes = { WaitForNote(), WaitForNote() };
+            AssertNote(notes.Single(n => Path.GetDirectoryName(n) == Completed()), Completed(), "Success", "1");
             Assert.Equal("555-1234", Argument(1, "recipients/MsgRecipient/Address"));
+            // A job that fails in the poller is filed under exception/ like one from the watcher.
+            string failed = notes.Single(n => Path.GetDirectoryName(n) != Completed());
+            AssertNote(failed, Path.Combine(_Base, "exception"), "GeneralError", null);
+            Assert.True(File.Exists(Document(failed)));
         }
 
         [Fact]
@@ -197,6 +211,14 @@ namespace BRIRONIX.RFParser.Service.Tests
             Assert.Equal("%PDF instead", File.ReadAllText(Path.Combine(_Outbox, "2", "attachment.pdf")));
             Assert.True(File.Exists(Path.Combine(Completed(), guid + ".ADD.pdf")));
             Assert.True(File.Exists(Document(note)));
+
+            // With both codes, ADDDOC2's file is sent alone.
+            string extra = Path.Combine(_Dir, "extra.pdf");
+            File.WriteAllText(extra, "%PDF extra");
+            File.WriteAllText(attachment, "%PDF instead");
+            note = Process("job3.txt", "<TOFAXNUM:555-1234>\n<ADDDOC:" + extra + ">\n<ADDDOC2:" + attachment + ">\n");
+            AssertNote(note, Completed(), "Success", "3");
+            Assert.Single(XElement.Load(Path.Combine(_Outbox, "3", "record.xml")).Element(Api + "documents").Elements());
         }
 
         [Fact]
