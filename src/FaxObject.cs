@@ -71,7 +71,7 @@ namespace BRIRONIX.RFParser.Service
         {
             get { return _NotifyFail; }
         }
-        public bool UseDefaultNotity
+        public bool UseDefaultNotify
         {
             get { return _UseDefaultNotify; }
         }

@@ -16,7 +16,7 @@ namespace BRIRONIX.RFParser.Service
         private readonly wfApi api = new wfApi();
         protected static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(RFParserService));
         private System.ComponentModel.IContainer components = null;
-        private Watcher api_whatcher;
+        private Watcher watcher;
         
         public RFParserService()
         {
@@ -52,8 +52,8 @@ namespace BRIRONIX.RFParser.Service
 
             // The watcher receives the user ID as a string, so every processed file runs under
             // this signed-in user.
-            api_whatcher = new Watcher(Properties.Settings.Default.BaseDirectory, UserID.ToString());
-            api_whatcher.StartWatcher(Properties.Settings.Default.FileMask);
+            watcher = new Watcher(Properties.Settings.Default.BaseDirectory, UserID.ToString());
+            watcher.StartWatcher(Properties.Settings.Default.FileMask);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace BRIRONIX.RFParser.Service
             Console.WriteLine("");
             Log.Info("Service Stop Requested...");
 
-            api_whatcher.StopWatcher();
+            watcher.StopWatcher();
 
             Log.Info("File Monitor Deactivated...");
         }

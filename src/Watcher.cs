@@ -239,7 +239,7 @@ namespace BRIRONIX.RFParser.Service
                     MsgTracking[] packedTrackingArray = new MsgTracking[1];
                     packedTrackingArray[0] = faxObject.GetTracking();     
                 
-                    String fxResult = _Api.SendMixedMode(userID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotity, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
+                    String fxResult = _Api.SendMixedMode(userID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotify, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
                     long longResult = 0;
                     Boolean isSuccess = long.TryParse(fxResult, out longResult);
 
@@ -296,11 +296,11 @@ namespace BRIRONIX.RFParser.Service
         {
             lock (_BackupTimer)
             {
-                PollProccessor();
+                PollProcessor();
             }
         }
         
-        protected void PollProccessor()
+        protected void PollProcessor()
         {            	
             Console.WriteLine("Backup Processor activated...");
             Log.Info("Backup Processor activated...");
@@ -459,7 +459,7 @@ namespace BRIRONIX.RFParser.Service
                     MsgTracking[] packedTrackingArray = new MsgTracking[1];
                     packedTrackingArray[0] = faxObject.GetTracking();
 
-                    String fxResult = _Api.SendMixedMode(userID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotity, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
+                    String fxResult = _Api.SendMixedMode(userID, faxObject.SenderName, faxObject.SenderCompName, faxObject.Subject, String.Empty, faxObject.BillingCode, faxObject.Priority, String.Empty, faxObject.IsOnHold, faxObject.NotifySuccess, faxObject.NotifyFail, faxObject.UseDefaultNotify, faxObject.UseDefaultCP, packedDocumentArray, packedRecipientArray, packedTrackingArray);
                     long longResult = 0;
                     Boolean isSuccess = long.TryParse(fxResult, out longResult);
 

@@ -63,7 +63,7 @@ namespace BRIRONIX.RFParser.Service.Tests
             FaxObject fax = new FaxObject(Codes("NOTIFY_ERROR"));
             Assert.True(fax.NotifyFail);
             Assert.False(fax.NotifySuccess);
-            Assert.True(fax.UseDefaultNotity);
+            Assert.True(fax.UseDefaultNotify);
         }
 
         [Fact]
