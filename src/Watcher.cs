@@ -158,23 +158,23 @@ namespace BRIRONIX.RFParser.Service
                     Log.Info("RecpFax: " + packedRecipientArray[0].Address);
                     Log.Info("RecpAddressType: " + packedRecipientArray[0].AddressType);
 
-                    EmbeddedCode ec = new EmbeddedCode();
+                    EmbeddedCode ecAddDoc = new EmbeddedCode();
                     String addFilePath = String.Empty;
 
                     EmbeddedCode ecAddDoc2 = new EmbeddedCode();
                     String addDoc2FilePath = String.Empty;
 
-                    int i = 1;
+                    int documentCount = 1;
 
                     #region Add Doc                
                     try
                     {
-                        ec = listEmCodes.Last(s => s.Header == "ADDDOC");
-                        if (ec != null)
-                            i++;
+                        ecAddDoc = listEmCodes.Last(s => s.Header == "ADDDOC");
+                        if (ecAddDoc != null)
+                            documentCount++;
 
-                        Console.WriteLine("Additional Document Found: {0}", ec.Value);
-                        Log.Info(String.Format("Additional Document Found: {0}", ec.Value));
+                        Console.WriteLine("Additional Document Found: {0}", ecAddDoc.Value);
+                        Log.Info(String.Format("Additional Document Found: {0}", ecAddDoc.Value));
                     }
                     catch
                     {
@@ -198,14 +198,14 @@ namespace BRIRONIX.RFParser.Service
                     #endregion
 
                     // ADDDOC2 sends its file alone, so an ADDDOC beside it takes no slot.
-                    MsgDocument[] packedDocumentArray = new MsgDocument[ecAddDoc2.Value != null ? 1 : i];
+                    MsgDocument[] packedDocumentArray = new MsgDocument[ecAddDoc2.Value != null ? 1 : documentCount];
                 
                     if (ecAddDoc2.Value != null)
                     {
                         addDoc2FilePath = fileProc.MoveAddDoc(_TempFolder, ecAddDoc2.Value);                    
                         packedDocumentArray[0] = faxObject.GetDocument(addDoc2FilePath);
                     }
-                    else if (ec.Value != null)
+                    else if (ecAddDoc.Value != null)
                     {
                         packedDocumentArray[0] = faxObject.GetDocument(_RFParser.ProcessedFileName);
                         Console.WriteLine("DocName: {0}", packedDocumentArray[0].Name);
@@ -215,7 +215,7 @@ namespace BRIRONIX.RFParser.Service
                         Log.Info(String.Format("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage));
                         Log.Info(String.Format("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length));
 
-                        addFilePath = fileProc.MoveAddDoc(_TempFolder, ec.Value);
+                        addFilePath = fileProc.MoveAddDoc(_TempFolder, ecAddDoc.Value);
 
                         packedDocumentArray[1] = faxObject.GetDocument(addFilePath);
                         Console.WriteLine("DocName: {0}", packedDocumentArray[1].Name);
@@ -378,23 +378,23 @@ namespace BRIRONIX.RFParser.Service
                     Log.Info("RecpFax: " + packedRecipientArray[0].Address);
                     Log.Info("RecpAddressType: " + packedRecipientArray[0].AddressType);
 
-                    EmbeddedCode ec = new EmbeddedCode();
+                    EmbeddedCode ecAddDoc = new EmbeddedCode();
                     String addFilePath = String.Empty;
 
                     EmbeddedCode ecAddDoc2 = new EmbeddedCode();
                     String addDoc2FilePath = String.Empty;
 
-                    int i = 1;
+                    int documentCount = 1;
 
                     #region Add Doc
                     try
                     {
-                        ec = listEmCodes.Last(s => s.Header == "ADDDOC");
-                        if (ec != null)
-                            i++;
+                        ecAddDoc = listEmCodes.Last(s => s.Header == "ADDDOC");
+                        if (ecAddDoc != null)
+                            documentCount++;
 
-                        Console.WriteLine("Additional Document Found: {0}", ec.Value);
-                        Log.Info(String.Format("Additional Document Found: {0}", ec.Value));
+                        Console.WriteLine("Additional Document Found: {0}", ecAddDoc.Value);
+                        Log.Info(String.Format("Additional Document Found: {0}", ecAddDoc.Value));
                     }
                     catch
                     {
@@ -418,14 +418,14 @@ namespace BRIRONIX.RFParser.Service
                     #endregion
 
                     // ADDDOC2 sends its file alone, so an ADDDOC beside it takes no slot.
-                    MsgDocument[] packedDocumentArray = new MsgDocument[ecAddDoc2.Value != null ? 1 : i];
+                    MsgDocument[] packedDocumentArray = new MsgDocument[ecAddDoc2.Value != null ? 1 : documentCount];
 
                     if (ecAddDoc2.Value != null)
                     {
                         addDoc2FilePath = fileProc.MoveAddDoc(_TempFolder, ecAddDoc2.Value);
                         packedDocumentArray[0] = faxObject.GetDocument(addDoc2FilePath);
                     }
-                    else if (ec.Value != null)
+                    else if (ecAddDoc.Value != null)
                     {
                         packedDocumentArray[0] = faxObject.GetDocument(_RFParser.ProcessedFileName);
                         Console.WriteLine("DocName: {0}", packedDocumentArray[0].Name);
@@ -435,7 +435,7 @@ namespace BRIRONIX.RFParser.Service
                         Log.Info(String.Format("RemoveFirstPage: {0}", packedDocumentArray[0].RemoveFirstPage));
                         Log.Info(String.Format("DocSize: {0} bytes", packedDocumentArray[0].Bytes.Length));
 
-                        addFilePath = fileProc.MoveAddDoc(_TempFolder, ec.Value);
+                        addFilePath = fileProc.MoveAddDoc(_TempFolder, ecAddDoc.Value);
 
                         packedDocumentArray[1] = faxObject.GetDocument(addFilePath);
                         Console.WriteLine("DocName: {0}", packedDocumentArray[1].Name);
