@@ -179,13 +179,12 @@ namespace BRIRONIX.RFParser.Service
         }
         public MsgRecipient GetRecipient()
         {
-            // When IsRaw is set the address is sent as a phone type rather than a fax type.
-            Boolean _IsRaw = Settings.Default.IsRaw;
             MsgRecipient msgRecipient = new MsgRecipient();
             msgRecipient.Address = _RecipientAddress;
             msgRecipient.Name = _RecipientName;
             msgRecipient.CompName = _RecipientCompany;
-            if (_IsRaw)
+            // When IsRaw is set the address is sent as a phone type rather than a fax type.
+            if (Settings.Default.IsRaw)
                 msgRecipient.AddressType = BRIRONIX.RFParser.Service.FXAPI.FDATYPE.FDATYPE_PHONE;
             else
                 msgRecipient.AddressType = BRIRONIX.RFParser.Service.FXAPI.FDATYPE.FDATYPE_FAX;
@@ -226,7 +225,7 @@ namespace BRIRONIX.RFParser.Service
         /// </summary>
         protected byte[] GetFileBytes(string _FileName)
         {
-            byte[] bytes = null; ;
+            byte[] bytes = null;
 
             try
             {

@@ -27,7 +27,6 @@ namespace BRIRONIX.RFParser.Service
         String _CompletedFolder;
         String _ExceptionFolder;
         String _UnauthorizedFolder;
-        Boolean _IsRaw;
         String _UserID;
         String _FileName;
         Stream _ExceptionDetails;
@@ -43,7 +42,6 @@ namespace BRIRONIX.RFParser.Service
             _ExceptionFolder = Path.Combine(baseDirectory, "exception");
             _UnauthorizedFolder = Path.Combine(baseDirectory, "unauthorized");
             _RFParser = new RFParser(_FileName);
-            _IsRaw = BRIRONIX.RFParser.Service.Properties.Settings.Default.IsRaw;
             _UserID = userID;
             _PreserveCodesInOutput = BRIRONIX.RFParser.Service.Properties.Settings.Default.PreserveCodesInOutput;
 		}
@@ -141,8 +139,7 @@ namespace BRIRONIX.RFParser.Service
                         if (!String.IsNullOrEmpty(sender.UserID))
                         {
                             long lngUserID = 0;
-                            bool boolSuccess = long.TryParse(sender.UserID, out lngUserID);
-                            if (boolSuccess == true)
+                            if (long.TryParse(sender.UserID, out lngUserID))
                             {
                                 userID = sender.UserID;
                             }
@@ -313,7 +310,6 @@ namespace BRIRONIX.RFParser.Service
             
             foreach (String FileName in files)
             {
-                _StartTime = DateTime.Now;
                 Thread.Sleep(250);
 
                 _StartTime = DateTime.Now;
@@ -361,8 +357,7 @@ namespace BRIRONIX.RFParser.Service
                         if (!String.IsNullOrEmpty(sender.UserID))
                         {
                             long lngUserID = 0;
-                            bool boolSuccess = long.TryParse(sender.UserID, out lngUserID);
-                            if (boolSuccess == true)
+                            if (long.TryParse(sender.UserID, out lngUserID))
                             {
                                 userID = sender.UserID;
                             }
